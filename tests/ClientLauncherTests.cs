@@ -1,0 +1,44 @@
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+public class ClientLauncherTests
+{
+    [Fact]
+    public void StartsTheClientFromTheAppRoot()
+    {
+        var log = Path.Combine(Harness.App, "client-started.log");
+        File.Delete(log);
+        Assert.Equal(0, Harness.Run("ClientLauncher.exe", "").Code);
+        for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(100);
+        Assert.Contains("\"cwd\": \"" + Harness.App + "\"", File.ReadAllText(log));
+    }
+
+    [Fact]
+    public void WithoutTheRuntimeShowsWhyAndExitsWithOne()
+    {
+        var runtime = Path.Combine(Harness.App, "runtime");
+        Directory.Move(runtime, runtime + ".away");
+        try
+        {
+            using (var launcher = Process.Start("mono", "\"" + Path.Combine(Harness.App, "ClientLauncher.exe") + "\""))
+            {
+                string windows = "";
+                for (int i = 0; i < 100 && !windows.Contains("拼多多经营客户端"); i++) { Thread.Sleep(100); windows = Shell("for w in $(xdotool search --name .); do xdotool getwindowname $w; done"); }
+                Assert.Contains("拼多多经营客户端", windows);
+                Assert.False(launcher.HasExited);
+                Shell("xdotool key Return");
+                Assert.True(launcher.WaitForExit(10000));
+                Assert.Equal(1, launcher.ExitCode);
+            }
+        }
+        finally { Directory.Move(runtime + ".away", runtime); }
+    }
+
+    static string Shell(string command)
+    {
+        var info = new ProcessStartInfo("sh", "-c '" + command + "'") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using (var shell = Process.Start(info)) { var output = shell.StandardOutput.ReadToEnd(); shell.WaitForExit(); return output; }
+    }
+}
