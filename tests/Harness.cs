@@ -24,9 +24,10 @@ static class Harness
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        backOffice = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", "backoffice", "server.py")}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true });
+        // The server ends when the test run ends and so closes the shell's standard input.
+        var server = Path.Combine(Root, "stubs", "backoffice", "server.py");
+        backOffice = Process.Start(new ProcessStartInfo("sh", $"-c 'python3 \"{server}\" {port} & read _; kill $!'") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
         backOffice.StandardOutput.ReadLine();
-        AppDomain.CurrentDomain.ProcessExit += delegate { backOffice.Kill(); };
         return port;
     }
 

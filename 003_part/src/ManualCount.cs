@@ -40,7 +40,7 @@ class ManualCount {
 				// "timeout" only after the last round.
 				for (var i = 0; i < 2400; i++) {
 					await Task.Delay(500);
-					var r = await webView.ExecuteScriptAsync("window.manualCount || null");
+					var r = await webView.ExecuteScriptAsync("window.manualCount ?? null");
 					if (r != "null") {
 						Console.WriteLine(r);
 						break;
