@@ -26,7 +26,7 @@ def home(req, shop):
     if shop.get('check'):
         return page(shop, '安全验证', '<div class="slider">请向右滑动完成验证</div>')
     f = shop['figures']
-    return page(shop, '商家后台', '<h2>实时数据</h2><p>成交金额 <b>%s</b></p><p>成交订单数 <b>%d</b></p>' % (f['amount'], f['orders']))
+    return page(shop, '商家后台', '<h2>实时数据</h2><p>成交金额 <b>%s</b></p><p>成交订单数 <b>%d</b></p><a href="/mms-chat/search" target="_blank">聊天记录</a>' % (f['amount'], f['orders']))
 
 @route('/login')
 def login(req, shop):
