@@ -24,11 +24,12 @@ public class ClientLauncherTests
         {
             using (var launcher = Process.Start("mono", "\"" + Path.Combine(Harness.App, "ClientLauncher.exe") + "\""))
             {
-                string windows = "";
-                for (int i = 0; i < 100 && !windows.Contains("拼多多经营客户端"); i++) { Thread.Sleep(100); windows = Shell("for w in $(xdotool search --name .); do xdotool getwindowname $w; done"); }
-                Assert.Contains("拼多多经营客户端", windows);
+                // The message box is found by its caption, then answered with Enter.
+                string box = "";
+                for (int i = 0; i < 300 && box == ""; i++) { Thread.Sleep(100); box = Shell("for w in $(xdotool search --name .); do [ \"$(xdotool getwindowname $w)\" = 拼多多经营客户端 ] && echo $w; done"); }
+                Assert.NotEqual("", box);
                 Assert.False(launcher.HasExited);
-                Shell("xdotool key Return");
+                Shell("xdotool windowfocus " + box.Split('\n')[0] + " key Return");
                 Assert.True(launcher.WaitForExit(10000));
                 Assert.Equal(1, launcher.ExitCode);
             }
