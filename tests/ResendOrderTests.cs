@@ -93,7 +93,9 @@ public class ResendOrderTests
     [InlineData("--view-packages", "{\"order\":\"260301-508812345670007\"}", "\"multi\":true")]
     public void ViewersShowTheResultAndStayOpen(string mode, string request, string expected)
     {
-        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Harness.Bin, "ResendOrder.exe")}\" \"{Shop1}\" {mode} 123")
+        // A profile of its own: the Chromium of the viewer killed before may still hold the last one.
+        var profile = Harness.Profile("chenguang", "cg2026").Folder;
+        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Harness.Bin, "ResendOrder.exe")}\" \"{profile}\" {mode} 123")
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
         info.EnvironmentVariables["WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"] = Harness.BrowserArguments;
         using (var viewer = Process.Start(info))
@@ -102,7 +104,7 @@ public class ResendOrderTests
             var line = viewer.StandardOutput.ReadLineAsync();
             Assert.True(line.Wait(60000));
             Thread.Sleep(500);
-            Assert.False(viewer.HasExited);
+            Assert.False(viewer.HasExited, line.Result);
             Process.Start("pkill", "-P " + viewer.Id).WaitForExit();
             viewer.Kill();
             Assert.Contains(expected, line.Result);
