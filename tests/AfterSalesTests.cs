@@ -25,10 +25,7 @@ public class AfterSalesTests
     /// <summary>One panel in the host window for all requests; its process group (with Chromium) is killed after the answers.</summary>
     static string[] Serve()
     {
-        var info = new ProcessStartInfo("setsid", $"mono \"{Path.Combine(Harness.Bin, "ClientWindow.exe")}\" {Harness.Profile("chenguang", "cg2026").Guid}")
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
-        info.EnvironmentVariables["WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"] = Harness.BrowserArguments;
-        var panel = Process.Start(info);
+        var panel = Harness.Start("ClientWindow.exe", Harness.Profile("chenguang", "cg2026").Guid, "setsid");
         try
         {
             using (var stdin = new StreamWriter(panel.StandardInput.BaseStream, new UTF8Encoding(false))) stdin.Write(string.Join("\n", Requests) + "\n");

@@ -33,16 +33,23 @@ static class Harness
 
     public static string BrowserArguments => $"--host-resolver-rules=MAP mms.pinduoduo.com 127.0.0.1:{Port.Value} --ignore-certificate-errors";
 
-    /// <summary>Runs mono on an installed program; returns its exit code and standard output.</summary>
-    public static (int Code, string Output) Run(string program, string arguments, string input = null, int seconds = 120)
+    /// <summary>Starts mono on an installed program, behind a launcher such as setsid if one is given.</summary>
+    public static Process Start(string program, string arguments, string launcher = null)
     {
-        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(program.EndsWith("ClientLauncher.exe") ? App : Bin, program)}\" {arguments}")
+        var command = $"\"{Path.Combine(program.EndsWith("ClientLauncher.exe") ? App : Bin, program)}\" {arguments}";
+        var info = new ProcessStartInfo(launcher ?? "mono", launcher == null ? command : "mono " + command)
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
             StandardOutputEncoding = Encoding.UTF8,
         };
         info.EnvironmentVariables["WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"] = BrowserArguments;
-        using (var process = Process.Start(info))
+        return Process.Start(info);
+    }
+
+    /// <summary>Runs mono on an installed program; returns its exit code and standard output.</summary>
+    public static (int Code, string Output) Run(string program, string arguments, string input = null, int seconds = 120)
+    {
+        using (var process = Start(program, arguments))
         {
             var output = process.StandardOutput.ReadToEndAsync();
             using (var stdin = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false))) stdin.Write(input ?? "");

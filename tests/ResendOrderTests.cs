@@ -95,10 +95,7 @@ public class ResendOrderTests
     {
         // A profile of its own: the Chromium of the viewer killed before may still hold the last one.
         var profile = Harness.Profile("chenguang", "cg2026").Folder;
-        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(Harness.Bin, "ResendOrder.exe")}\" \"{profile}\" {mode} 123")
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
-        info.EnvironmentVariables["WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS"] = Harness.BrowserArguments;
-        using (var viewer = Process.Start(info))
+        using (var viewer = Harness.Start("ResendOrder.exe", $"\"{profile}\" {mode} 123"))
         {
             using (var stdin = new StreamWriter(viewer.StandardInput.BaseStream, new UTF8Encoding(false))) stdin.Write(request);
             var line = viewer.StandardOutput.ReadLineAsync();
