@@ -37,9 +37,5 @@ public class ClientLauncherTests
         finally { Directory.Move(runtime + ".away", runtime); }
     }
 
-    static string Shell(string command)
-    {
-        var info = new ProcessStartInfo("sh", "-c '" + command + "'") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        using (var shell = Process.Start(info)) { var output = shell.StandardOutput.ReadToEnd(); shell.WaitForExit(); return output; }
-    }
+    static string Shell(string command) => Harness.Output("sh", "-c '" + command + "'");
 }

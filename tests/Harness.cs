@@ -58,6 +58,13 @@ static class Harness
         }
     }
 
+    /// <summary>Runs a command to its end; returns its standard output.</summary>
+    public static string Output(string file, string arguments)
+    {
+        var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        using (var process = Process.Start(info)) { var output = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return output; }
+    }
+
     /// <summary>A new shop profile under the app root's webview-profiles; logged in when an account is given.</summary>
     public static (string Guid, string Folder) Profile(string account = null, string password = null)
     {
@@ -67,11 +74,7 @@ static class Harness
         if (account != null)
         {
             var url = $"https://mms.pinduoduo.com/login?account={account}&password={password}";
-            using (var chromium = Process.Start(new ProcessStartInfo("chromium", $"--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir=\"{folder}\" \"--host-resolver-rules=MAP mms.pinduoduo.com 127.0.0.1:{Port.Value}\" --ignore-certificate-errors --dump-dom \"{url}\"") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                chromium.StandardOutput.ReadToEnd();
-                chromium.WaitForExit();
-            }
+            Output("chromium", $"--headless --no-sandbox --disable-gpu --no-first-run --disable-background-networking --disable-component-update --disable-sync --user-data-dir=\"{folder}\" \"--host-resolver-rules=MAP mms.pinduoduo.com 127.0.0.1:{Port.Value}\" --ignore-certificate-errors --dump-dom \"{url}\"");
         }
         return (guid, folder);
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -84,15 +83,7 @@ public class ShopPanelTests
             port = Until(() => File.Exists(file) ? File.ReadAllLines(file).FirstOrDefault() : null);
         }
 
-        static string Xdo(string arguments)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                var output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output.Trim();
-            }
-        }
+        static string Xdo(string arguments) => Harness.Output("xdotool", arguments);
 
         public void Click(int x, int y) => Xdo($"mousemove --window {window} {x} {y} sleep 0.5 click 1");
 
