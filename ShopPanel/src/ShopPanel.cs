@@ -42,8 +42,8 @@ internal sealed class ShopPanel : Panel {
         bar.Items.Add("返回", ToolbarIcon('\uE72B', ink, iconSize), delegate { if (Current != null && Current.CanGoBack) Current.GoBack(); });
         bar.Items.Add("刷新", ToolbarIcon('\uE72C', ink, iconSize), delegate { if (Current != null) Current.Reload(); });
         bar.Items.Add(new ToolStripSeparator());
-        var afterSales = new ToolStripDropDownButton("考试", ToolbarIcon('\uE9F9', red, iconSize)) { ForeColor = red, BackColor = Color.FromArgb(252, 241, 239) };
-        afterSales.DropDown.Font = bar.Font; chatButton.Padding = new Padding(px(5), px(4), px(5), px(4)); afterSales.DropDownItems.Add(chatButton); bar.Items.Add(afterSales);
+        var exam = new ToolStripDropDownButton("考试", ToolbarIcon('\uE9F9', red, iconSize)) { ForeColor = red, BackColor = Color.FromArgb(252, 241, 239) };
+        exam.DropDown.Font = bar.Font; chatButton.Padding = new Padding(px(5), px(4), px(5), px(4)); exam.DropDownItems.Add(chatButton); bar.Items.Add(exam);
         bar.Items.Add("聊天记录导出", ToolbarIcon('\uE896', ink, iconSize), async (s, e) => {
             // Tabs are matched on path only, so an open export page is reused whatever its query
             // string.
@@ -100,7 +100,7 @@ internal sealed class ShopPanel : Panel {
         // The time is given in UTC+8 round-trip format; 02:00 UTC becomes 10:00+08:00.
         if (action == "identity") return new { shop = merchant, checked_at = DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(8)).ToString("o") };
         var page = tabs.SelectedTab; var query = await AddTab(); var queryPage = (TabPage)query.Parent;
-        try { var value = await AfterSalesQuery.Run(query, () => IsCurrent(query, selection), merchant, action, order); return value; }
+        try { return await AfterSalesQuery.Run(query, () => IsCurrent(query, selection), merchant, action, order); }
         finally { var shouldReturn = tabs.SelectedTab == queryPage && tabs.TabPages.Contains(page); if (tabs.TabPages.Contains(queryPage)) CloseTab(queryPage); if (shouldReturn) tabs.SelectedTab = page; }
     }
     private async void ListenForAfterSales() {
@@ -121,14 +121,10 @@ internal sealed class ShopPanel : Panel {
         view.Source = new Uri("https://mms.pinduoduo.com/"); ListenForAfterSales();
     }
     private async Task<WebView2> AddTab() {
-        TabPage page = null;
         WebView2 view = new WebView2 { Dock = DockStyle.Fill };
         // The tab is added and selected before initialisation, so Current already refers to it.
         // The catch below removes it again if initialisation fails.
-        page = new TabPage("正在打开"); page.Controls.Add(view); tabs.TabPages.Add(page); close.Enabled = tabs.TabCount > 1; tabs.SelectedTab = page;
-        EventHandler<CoreWebView2WebResourceResponseReceivedEventArgs> handoffVerifiedChat = null;
-        EventHandler<object> closeExamWindow = null;
-        EventHandler<CoreWebView2NewWindowRequestedEventArgs> openPopupInPanel = null;
+        var page = new TabPage("正在打开"); page.Controls.Add(view); tabs.TabPages.Add(page); close.Enabled = tabs.TabCount > 1; tabs.SelectedTab = page;
         try {
             await view.EnsureCoreWebView2Async(environment);
             var core = view.CoreWebView2;
@@ -140,7 +136,7 @@ internal sealed class ShopPanel : Panel {
             core.NavigationCompleted += async (sender, args) => { if (args.IsSuccess && !view.IsDisposed && core.Source.StartsWith("https://mms.pinduoduo.com/", StringComparison.Ordinal)) { try { await view.ExecuteScriptAsync(exportScript); } catch (InvalidOperationException) { } } };
             var queryUrl = "https://mms.pinduoduo.com/latitude/search/message/";
             var searchPage = "https://mms.pinduoduo.com/mms-chat/search";
-            core.WebResourceResponseReceived += handoffVerifiedChat = async (sender, args) => {
+            core.WebResourceResponseReceived += async (sender, args) => {
                 var request = args.Request; if (request.Method != "POST" || (request.Uri != queryUrl + "getMessagesUsers" && request.Uri != queryUrl + "getMessages")) return;
                 try { if (new Uri(core.Source).GetLeftPart(UriPartial.Path) != searchPage) return;
                     string filter; using (var reader = new StreamReader(request.Content)) filter = reader.ReadToEnd();
@@ -152,8 +148,8 @@ internal sealed class ShopPanel : Panel {
                     }
                 } catch (Exception) { } };
             core.DocumentTitleChanged += (sender, args) => page.Text = string.IsNullOrWhiteSpace(core.DocumentTitle) ? "店铺后台" : core.DocumentTitle;
-            core.WindowCloseRequested += closeExamWindow = (sender, args) => CloseTab(page);
-            core.NewWindowRequested += openPopupInPanel = async (sender, args) => {
+            core.WindowCloseRequested += (sender, args) => CloseTab(page);
+            core.NewWindowRequested += async (sender, args) => {
                 // The deferral holds the popup until the new tab's CoreWebView2 is assigned. On
                 // failure, Handled suppresses the window.
                 var deferral = args.GetDeferral();
