@@ -111,12 +111,12 @@ internal sealed class AfterSalesQuery {
         if (action == "order") return await query.Order();
         if (action == "packages") {
             query.Go(DetailUrl(order).PathAndQuery + "&isLogistics=true");
-            var ready = new { shop = shop, order = order, path = OrderDetail };
+            var request = new { shop = shop, order = order, path = OrderDetail };
             // The first read only confirms the packages are present. The value returned comes from
             // a second read 500 ms later.
-            await query.Wait("packages", ready, "订单详情尚未提供完整包裹信息，请稍后再查。", 70);
+            await query.Wait("packages", request, "订单详情尚未提供完整包裹信息，请稍后再查。", 70);
             await Task.Delay(500);
-            return await query.Wait("packages", ready, "包裹信息正在更新，请稍后再查。", 70);
+            return await query.Wait("packages", request, "包裹信息正在更新，请稍后再查。", 70);
         }
         var rows = new List<Dictionary<string, object>>();
         await query.Section("售后", "待商家处理", RefundList, rows);
@@ -136,10 +136,10 @@ internal sealed class AfterSalesQuery {
         for (int page = 1; page <= 150; page++) {
             var request = new { shop = shop, kind = kind, filter = filter, path = path, page = page, total = total };
             Dictionary<string, object> values = await Wait("page", request, kind + "第 " + page + " 页未能核实。", 70);
-            int total2 = Convert.ToInt32(values["total"]);
+            int pageTotal = Convert.ToInt32(values["total"]);
             // A negative total means the filter gave no count, so the first page's count is used.
-            if (total < 0) total = total2;
-            if (total2 != total) throw new InvalidOperationException(kind + "筛选数量在查询中变化，请刷新本店。");
+            if (total < 0) total = pageTotal;
+            if (pageTotal != total) throw new InvalidOperationException(kind + "筛选数量在查询中变化，请刷新本店。");
             // Round trip turns the untyped rows value into typed dictionaries.
             Dictionary<string, object>[] pageRows = Json.Deserialize<Dictionary<string, object>[]>(Json.Serialize(values["rows"]));
             foreach (Dictionary<string, object> row in pageRows) {
@@ -166,17 +166,17 @@ internal sealed class AfterSalesQuery {
     private async Task<object> Order() {
         string note = null, shipping = null;
         object tracking = null;
-        object ready = null;
-        object readyStatus = null;
+        object progress = null;
+        object orderStatus = null;
         var reads = new List<string>();
         try {
             Go("/orders/list?tab=0");
-            var detail = new { shop = shop, order = order, path = OrderList };
-            await Wait("fill", detail, "订单查询未就绪。", 70);
+            var request = new { shop = shop, order = order, path = OrderList };
+            await Wait("fill", request, "订单查询未就绪。", 70);
             await Task.Delay(180);
-            await Wait("search", detail, "未能提交订单查询。", 10);
-            Dictionary<string, object> open = await Wait("openNote", detail, "未核实唯一匹配的订单。", 70);
-            open.TryGetValue("orderStatus", out readyStatus);
+            await Wait("search", request, "未能提交订单查询。", 10);
+            Dictionary<string, object> open = await Wait("openNote", request, "未核实唯一匹配的订单。", 70);
+            open.TryGetValue("orderStatus", out orderStatus);
             bool unshipped = Convert.ToBoolean(open["unshipped"]);
             if (unshipped) shipping = "未发货";
             await Task.Delay(1100);
@@ -198,8 +198,7 @@ internal sealed class AfterSalesQuery {
             tracking = freight["tracking"];
             shipping = (string)freight["shipping"];
             try {
-                Dictionary<string, object> progress = await Wait("followUp", new { shop = shop, order = order, path = OrderDetail }, "物流或售后进度未加载。", 90);
-                ready = progress;
+                progress = await Wait("followUp", new { shop = shop, order = order, path = OrderDetail }, "物流或售后进度未加载。", 90);
             } catch (TimeoutException e) {
                 reads.Add(e.Message);
             }
@@ -214,7 +213,7 @@ internal sealed class AfterSalesQuery {
         // Fails only when neither the note nor the tracking could be confirmed; partial reads are
         // returned with their issues.
         if (note == null && tracking == null) throw new InvalidOperationException(string.Join(" ", reads.ToArray()));
-        return new { shop = shop, order = order, checked_at = At(), remark = note, tracking = tracking, shipping = shipping, orderStatus = readyStatus, progress = ready, issues = reads };
+        return new { shop = shop, order = order, checked_at = At(), remark = note, tracking = tracking, shipping = shipping, orderStatus = orderStatus, progress = progress, issues = reads };
     }
     public static async Task Serve(Func<string, string, string, Task<object>> run) {
         string input;
