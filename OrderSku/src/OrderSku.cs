@@ -106,27 +106,26 @@ static class OrderSku
 			if (await Task.WhenAny(pending.Task, Task.Delay(15000)) != pending.Task) throw new IOException("平台未返回该单号的查询结果，请稍后重试");
 			var page = await pending.Task;
 			var items = Json.ConvertToType<Dictionary<string, object>[]>(page["pageItems"]);
-			IEnumerable<string> ids = items.Select(item => Convert.ToString(item["order_sn"]));
-			string[] order = ids.ToArray();
+			string[] orders = items.Select(item => Convert.ToString(item["order_sn"])).ToArray();
 			int reported = Convert.ToInt32(page["totalItemNum"]);
 			if (pageNo == 1) total = reported;
 			// The total is fixed by page 1. A changed total, an empty page while results remain,
 			// an order number seen twice, or more numbers than the total all mean the list shifted
 			// while paging.
-			if (reported != total || (order.Length == 0 && total != 0) || order.Any(id => !seen.Add(id)) || seen.Count > total)
+			if (reported != total || (orders.Length == 0 && total != 0) || orders.Any(id => !seen.Add(id)) || seen.Count > total)
 				throw new IOException("订单查询结果在读取中发生变化，请重查");
 			// When the query is itself an order number, every returned row must be that order.
-			if (order.Any(id => !Regex.IsMatch(id, @"\A[0-9]{6}-[0-9]{15}\z") || (Regex.IsMatch(query, @"^\d{6}-\d{15}$") && id != query)))
+			if (orders.Any(id => !Regex.IsMatch(id, @"\A[0-9]{6}-[0-9]{15}\z") || (Regex.IsMatch(query, @"^\d{6}-\d{15}$") && id != query)))
 				throw new IOException("返回的订单与查询条件不符，请重查");
 			if (ordersOnly)
 			{
 				var identity = await PageAction("identity", null);
 				if (!Equals(identity["shop"], shop)) throw new IOException("店铺已切换，请重查");
-				foreach (var e in order) rows.Add(new Dictionary<string, object> { { "order", e } });
+				foreach (var id in orders) rows.Add(new Dictionary<string, object> { { "order", id } });
 			}
 			else if (total > 0)
 			{
-				var detail = await PageAction("read", order);
+				var detail = await PageAction("read", orders);
 				if (shop != (string)detail["shop"]) throw new IOException("店铺已切换，请重查");
 				var values = Json.ConvertToType<Dictionary<string, object>[]>(detail["rows"]);
 				foreach (var item in items)
