@@ -25,7 +25,7 @@ class ManualCount {
 				var environment = await CoreWebView2Environment.CreateAsync(null, args[0], null);
 				await webView.EnsureCoreWebView2Async(environment);
 				var nav = new TaskCompletionSource<bool>();
-				webView.NavigationCompleted += delegate (object s, CoreWebView2NavigationCompletedEventArgs e2) { nav.TrySetResult(e2.IsSuccess); };
+				webView.NavigationCompleted += delegate (object s, CoreWebView2NavigationCompletedEventArgs e) { nav.TrySetResult(e.IsSuccess); };
 				webView.Source = new Uri("https://mms.pinduoduo.com/aftersales/" + args[2]);
 				await nav.Task;
 				await Task.Delay(1200);
