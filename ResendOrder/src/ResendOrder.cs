@@ -62,11 +62,11 @@ class ResendOrder
                     object ok;
                     if (reply != null && reply.TryGetValue("success", out ok) && object.Equals(ok, false))
                     {
-                        object message, code;
-                        reply.TryGetValue("errorMessage", out message); reply.TryGetValue("errorMsg", out code);
+                        object message, reason;
+                        reply.TryGetValue("errorMessage", out message); reply.TryGetValue("errorMsg", out reason);
                         // The throttling text may be in either field, so both are joined before
                         // the check.
-                        limited = (Convert.ToString(message) + " " + Convert.ToString(code)).Contains("查询过于频繁");
+                        limited = (Convert.ToString(message) + " " + Convert.ToString(reason)).Contains("查询过于频繁");
                     }
                 }
             }
@@ -99,7 +99,7 @@ class ResendOrder
                 Location = new Point(-24000, 0),
                 Size = new Size(1280, 850)
             })
-        using (var view = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill })
+        using (var view = new WebView2 { Dock = DockStyle.Fill })
         {
             form.Controls.Add(view);
             var status = new Label { Text = issueViewer ? "正在定位核对问题…" : "正在查询原单包裹…",
@@ -170,18 +170,18 @@ class ResendOrder
                     if (!delivered)
                     {
                         var serializer = new JavaScriptSerializer();
-                        var request_fields = serializer.Deserialize<Dictionary<string, object>>(request);
+                        var requestFields = serializer.Deserialize<Dictionary<string, object>>(request);
                         object createValue;
                         // The creation observer is attached only in background mode, and only when
                         // "create" is the boolean true. A string "true" does not attach it.
-                        if (!viewer && request_fields.TryGetValue("create", out createValue) && true.Equals(createValue))
+                        if (!viewer && requestFields.TryGetValue("create", out createValue) && true.Equals(createValue))
                             core.WebResourceResponseReceived += ObserveCreationReply;
                         if (issueViewer)
                         {
                             // 核对问题重新序列化后再交给 JavaScript。
-                            order = Convert.ToString(request_fields["order"]);
-                            registered = Convert.ToString(request_fields["registeredSpec"]);
-                            var kind = Convert.ToString(request_fields["viewIssue"]);
+                            order = Convert.ToString(requestFields["order"]);
+                            registered = Convert.ToString(requestFields["registeredSpec"]);
+                            var kind = Convert.ToString(requestFields["viewIssue"]);
                             if (kind != "spec" && kind != "manual") throw new ArgumentException("核对问题类型无效");
                             form.Text = kind == "spec" ? "补发核对问题 · 原单关联规格" : "补发核对问题 · 一店手工单";
                             // The viewer script gets only these four fields. A missing key throws
@@ -189,20 +189,20 @@ class ResendOrder
                             // "review".
                             request = serializer.Serialize(new {
                                 order = order, viewIssue = kind,
-                                masterName = request_fields["masterName"], manualField = request_fields["manualField"] });
+                                masterName = requestFields["masterName"], manualField = requestFields["manualField"] });
                         }
-                        else if (!request_fields.ContainsKey("masterName"))
+                        else if (!requestFields.ContainsKey("masterName"))
                         {
                             // The settings file sits one level above the startup folder. If
                             // several lines have the key, the last one wins. A missing file throws
                             // before submission.
                             var cfg = Path.Combine(Application.StartupPath, "..", "补发设置.ini");
-                            foreach (var line in System.IO.File.ReadLines(cfg, Encoding.UTF8))
+                            foreach (var line in File.ReadLines(cfg, Encoding.UTF8))
                             {
                                 var kv = line.Split(new char[]{'='},2);
-                                if (kv.Length == 2 && kv[0].Trim() == "主店铺全名") request_fields["masterName"] = kv[1].Trim();
+                                if (kv.Length == 2 && kv[0].Trim() == "主店铺全名") requestFields["masterName"] = kv[1].Trim();
                             }
-                            request = serializer.Serialize(request_fields);
+                            request = serializer.Serialize(requestFields);
                         }
                     }
                     // Set just before the script runs. From here a failure may come after an order
@@ -225,8 +225,7 @@ class ResendOrder
                             await Task.Delay(200);
                         }
                         // 脚本完成前结果为 null。
-                        object moduleValue = await core.ExecuteScriptAsync("window.resendResult || null");
-                        string json = moduleValue as string;
+                        string json = await core.ExecuteScriptAsync("window.resendResult || null");
                         if (access != null && (string.IsNullOrWhiteSpace(json) || json == "null")) throw new InvalidOperationException();
                         if (!string.IsNullOrWhiteSpace(json) && json != "null")
                         {
